@@ -37,6 +37,7 @@ namespace MuteMate
 
             // Load saved settings
             ThresholdSlider.Value = MuteMate.Properties.Settings.Default.Threshold;
+            ThresholdValue.Text = $"{ThresholdSlider.Value:0.00}";
             AlwaysOnTopCheckBox.IsChecked = MuteMate.Properties.Settings.Default.AlwaysOnTop;
             PauseOnSpeechCheckBox.IsChecked = MuteMate.Properties.Settings.Default.PauseOnSpeech;
             PauseTimeBox.Text = MuteMate.Properties.Settings.Default.PauseTime;
