@@ -146,6 +146,8 @@ namespace MuteMate
             // feeds OnDataAvailable.
             waveIn?.StopRecording();
             waveIn?.Dispose();
+            // With no input device there is nothing to open; the window then shows no level.
+            if (WaveInEvent.DeviceCount == 0) return;
             // SelectedIndex is -1 when nothing is selected; device 0 is used then.
             int deviceNumber = MicrophoneComboBox.SelectedIndex >= 0 ? MicrophoneComboBox.SelectedIndex : 0;
             waveIn = new WaveInEvent();
@@ -223,10 +225,13 @@ namespace MuteMate
                 smoothedLevel += (mag - smoothedLevel) * releaseFactor;
             }
 
+            // The UI work runs later, so it takes this buffer's level, not the field's value then.
+            float level = smoothedLevel;
+
             // Scaling to UI
             this.Dispatcher.InvokeAsync(() => {
                 double maskMax = 560;
-                double maskWidth = maskMax * (1 - smoothedLevel);
+                double maskWidth = maskMax * (1 - level);
                 // The mask covers the unlit right part of the 560-wide bar and eases 25% toward
                 // its target per buffer. A level of 0.25 targets a width of 420.
                 AudioMask.Width += (maskWidth - AudioMask.Width) * 0.25;
@@ -236,7 +241,7 @@ namespace MuteMate
 
                 if (isAutoThreshold)
                 {
-                    recentValues.Enqueue(smoothedLevel);
+                    recentValues.Enqueue(level);
                     // Keeps the last 45 levels. Adaptation starts from 21 values.
                     if (recentValues.Count > autoThresholdWindow)
                         recentValues.Dequeue();
@@ -272,8 +277,8 @@ namespace MuteMate
 
                 // All three tests must pass to call a buffer music or noise. Such a buffer never
                 // alerts, however far it is above the threshold.
-                isMusicOrNoise = (zcr > 0.3f && crest > 3.5f && smoothedLevel > 0.08f);
-                isSpeech = !isMusicOrNoise && (smoothedLevel > ThresholdSlider.Value);
+                isMusicOrNoise = (zcr > 0.3f && crest > 3.5f && level > 0.08f);
+                isSpeech = !isMusicOrNoise && (level > ThresholdSlider.Value);
 
                 bool alert = isSpeech && !isMusicOrNoise;
 
@@ -303,7 +308,7 @@ namespace MuteMate
                 }
 
                 // Add values for graph
-                audioValues.Enqueue(smoothedLevel);
+                audioValues.Enqueue(level);
                 if (audioValues.Count > maxPoints) audioValues.Dequeue();
             });
         }
@@ -398,12 +403,15 @@ namespace MuteMate
         }
 
         /// <summary>
-        /// Stops capture before the window goes away, so DataAvailable no longer queues UI work.
+        /// Stops capture before the window goes away, so DataAvailable no longer queues UI work,
+        /// and unmutes the playback device if speech muted it. isMuted stays set, so UI work
+        /// queued before the stop does not mute it again.
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
             waveIn?.StopRecording();
             waveIn?.Dispose();
+            if (isMuted) defaultDevice.Mute(false);
             base.OnClosed(e);
         }
     }
