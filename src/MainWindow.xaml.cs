@@ -319,7 +319,7 @@ namespace MuteMate
             // negative delay, so the next tick unmutes.
             if (int.TryParse(PauseTimeBox.Text, out int sec))
                 return sec * 1000;
-            return 3000;
+            return unmuteDelayMs;
         }
 
         private void DrawAudioLine()
