@@ -280,9 +280,7 @@ namespace MuteMate
                 isMusicOrNoise = (zcr > 0.3f && crest > 3.5f && level > 0.08f);
                 isSpeech = !isMusicOrNoise && (level > ThresholdSlider.Value);
 
-                bool alert = isSpeech && !isMusicOrNoise;
-
-                if (alert)
+                if (isSpeech)
                 {
                     // Refreshed on every speech buffer, so the unmute delay counts from the last
                     // speech rather than the first.
